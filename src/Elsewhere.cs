@@ -135,7 +135,7 @@ namespace UniversalMoonCostConfig
                 foreach (var d in cfg.Keys) {
                     // Only int and float entries can hold a price; entries of other types are
                     // skipped.
-                    if (!cfg.TryGetEntry(d, out ConfigEntry<int> _) && !cfg.TryGetEntry(d, out ConfigEntry<float> _)) continue;
+                    if (!(cfg[d] is ConfigEntry<int>) && !(cfg[d] is ConfigEntry<float>)) continue;
                     // Section and setting name are searched together, so the moon can be named in
                     // one and the price word in the other.
                     var text = Clean(d.Section) + " " + d.Key;

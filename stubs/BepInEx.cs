@@ -170,11 +170,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue((key.Section, key.Key), out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
+        public ConfigEntryBase this[ConfigDefinition key] { get { return _entries[(key.Section, key.Key)]; } }
 
         internal void Save()
         {

@@ -21,6 +21,7 @@ namespace UniversalMoonCostConfig.Tests
     {
         private void Awake()
         {
+            Config.Bind("General", "Enabled", true, "");
             Config.Bind("Moons", "Dunes Price", 400, "");
             Config.Bind("Moons", "Ember Cost", 1.5f, "");
             Config.Bind("Ridge", "Price", 5, "");
