@@ -58,16 +58,16 @@ namespace UniversalMoonCostConfig
                 if (k == null || k.compatibleNouns == null) continue;
                 foreach (var target in k.compatibleNouns)
                 {
-                    var page = target?.result;
-                    if (page == null || page.buyRerouteToMoon != -2 || page.terminalOptions == null) continue;
-                    foreach (var item in page.terminalOptions)
+                    var route = target?.result;
+                    if (route == null || route.buyRerouteToMoon != -2 || route.terminalOptions == null) continue;
+                    foreach (var item in route.terminalOptions)
                     {
-                        var route = item?.result;
-                        if (route == null) continue;
+                        var confirm = item?.result;
+                        if (confirm == null) continue;
                         // Only indices inside sor.levels are kept, and the first route page found
                         // for a level wins.
-                        if (route.buyRerouteToMoon >= 0 && route.buyRerouteToMoon < sor.levels.Length && !info.ContainsKey(route.buyRerouteToMoon))
-                            info[route.buyRerouteToMoon] = (page, route);
+                        if (confirm.buyRerouteToMoon >= 0 && confirm.buyRerouteToMoon < sor.levels.Length && !info.ContainsKey(confirm.buyRerouteToMoon))
+                            info[confirm.buyRerouteToMoon] = (route, confirm);
                     }
                 }
             }
