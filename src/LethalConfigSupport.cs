@@ -21,13 +21,12 @@ namespace UniversalMoonCostConfig
                 // A moon with no bound price entry gets no field.
                 if (!Prices.Price.TryGetValue(m.Key, out ConfigEntry<int> price)) continue;
                 if (!Added.Add("p:" + m.Key)) continue;
-                var preset = price;
                 // -1 means "leave this alone" and is only offered when the moon is already set elsewhere
                 // (Elsewhere.cs); otherwise the field starts at 0.
                 var opts = new IntInputFieldOptions { RequiresRestart = false, Min = m.SetElsewhere != null ? -1 : 0, Max = 1000000,
-                    CanModifyCallback = () => Net.IsClient ? CanModifyResult.False("Moon prices are set by the host.") : CanModifyResult.True() };
+                    CanModifyCallback = HostOnly };
                 // The 1000000 maximum matches the clamp in Moons.SetPrice and Net.OnPrices.
-                LethalConfigManager.AddConfigItem(new IntInputFieldConfigItem(preset, opts));
+                LethalConfigManager.AddConfigItem(new IntInputFieldConfigItem(price, opts));
             }
         }
 
