@@ -55,20 +55,20 @@ namespace UniversalMoonCostConfig
             // Only the host sends, and only once the moons are known.
             if (IsClient || !Moons.Ready) return;
 
-            var now = Serialize(Prices.Wanted());
+            var text = Serialize(Prices.Wanted());
             // Sends when the prices changed, when marked dirty, or when the heartbeat is due.
-            if (now == _lastSent && !_dirty && Time.realtimeSinceStartup < _nextSend) return;
+            if (text == _lastSent && !_dirty && Time.realtimeSinceStartup < _nextSend) return;
             _dirty = false;
             // The timer is set before the player count check, so a lone host rechecks only once
             // per heartbeat.
-            _lastSent = now; _nextSend = Time.realtimeSinceStartup + Heartbeat;
+            _lastSent = text; _nextSend = Time.realtimeSinceStartup + Heartbeat;
             // The host counts itself, so one id means nobody else is connected.
             if (nm.ConnectedClientsIds.Count <= 1) return;  // nobody else here
             try
             {
-                using (var w = new FastBufferWriter(FastBufferWriter.GetWriteSize(now), Allocator.Temp))
+                using (var w = new FastBufferWriter(FastBufferWriter.GetWriteSize(text), Allocator.Temp))
                 {
-                    w.WriteValueSafe(now);
+                    w.WriteValueSafe(text);
                     // Fragmented delivery lets a price list larger than one packet get through.
                     _registered.SendNamedMessageToAll(MsgName, w, NetworkDelivery.ReliableFragmentedSequenced);
                 }
